@@ -274,13 +274,13 @@ static class ShowTotal
         if (!Plugin.ShowTotals.Value || SessionPanel.Building || prefix != '+' || __instance.resource == null || PlayerData.Instance == null) return;
         if (__instance.GetComponentInParent<MissionRewardsWindow>() == null) return;     // only the reward screen's count-ups
         // Assumes the balance already includes this reward, so the arrow shows the new total.
-        int balancePrefix = PlayerData.Instance.GetResource(__instance.resource);
+        int balance = PlayerData.Instance.GetResource(__instance.resource);
         TextMeshProUGUI text = __instance.GetCount();
         text.textWrappingMode = TextWrappingModes.NoWrap;
         text.overflowMode = TextOverflowModes.Overflow;
         text.verticalAlignment = VerticalAlignmentOptions.Top;
         // Two lines (amount, then total below it), so no-wrap and top alignment stop the second
         // line from pushing the card.
-        text.SetText("+" + count + "\n<size=70%><color=#B8C2CC>→ " + balancePrefix + "</color></size>");
+        text.SetText("+" + count + "\n<size=70%><color=#B8C2CC>→ " + balance + "</color></size>");
     }
 }
