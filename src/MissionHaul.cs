@@ -196,14 +196,14 @@ static class Session
     {
         try
         {
-            var totalJ = new JObject
+            var file = new JObject
             {
                 ["launch"] = Launch, ["missions"] = Current.Missions, ["completed"] = Current.Completed, ["failed"] = Current.Failed, ["aborted"] = Current.Aborted,
                 ["characterXP"] = Current.CharacterXP, ["gearXP"] = Current.GearXP, ["skins"] = Current.Skins,
                 ["resources"] = new JObject(Current.Resources.Select(r => new JProperty(r.Key.name, r.Value))),
                 ["upgrades"] = new JObject(Current.Upgrades.Select(u => new JProperty(u.Key.ToString(), u.Value))),
             };
-            File.WriteAllText(FilePath, totalJ.ToString());
+            File.WriteAllText(FilePath, file.ToString());
         }
         catch (Exception e) { Plugin.Log.LogWarning("Mission Haul: couldn't save the session: " + e.Message); }
     }
