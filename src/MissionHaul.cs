@@ -52,7 +52,7 @@ public class Plugin : BaseUnityPlugin
         harmony.PatchAll(typeof(Plugin).Assembly);
         // Load runs after patching and before any scene; resources are only matched up if
         // Global.Instance already exists here, otherwise the saved resource counts are skipped.
-        MissionHaul.Session.Load();
+        Session.Load();
         Log.LogInfo(Title + " " + Version + " loaded");
     }
 
